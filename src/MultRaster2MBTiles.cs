@@ -12,6 +12,7 @@ using System.Data.SQLite;
 using System.Data;
 using System.Windows.Forms;
 using OSGeo.OGR;
+using Envelope = MBTiles.Envelope;
 
 namespace Raster2KOTiles
 {
@@ -199,7 +200,7 @@ namespace Raster2KOTiles
                     }
                 }
             }
-            return tiles;
+            return CompareIntersect != null ? CompareIntersect(tiles) : tiles;
         }
 
         /// <summary>
@@ -732,12 +733,12 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     CompressRate = CompressRate
                 };
-                readRaster.Dowork();
                 readRaster.Event2 += (d, e) =>
                 {
                     // Tiles finished by any reader are forwarded to the single writer.
-                    pWriteDatabase.InsertDataRange(d as TileInfo[]);
+                    pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 };
+                readRaster.Dowork();
                 readRasterList.Add(readRaster);
             }
             SQLiteConnection insertConnection = null;
@@ -799,6 +800,16 @@ namespace Raster2KOTiles
             int index1 = 0;
             int nums = tiles.Count / threadnumber;
             if (topRasterDs != null) topRaster = RasterInfo.Create(topRasterDs);
+            SQLiteConnection insertConnection = null;
+            if (this.SaveType == EnumSaveType.Level)
+                insertConnection = CreateDataBase();
+            else if (this.SaveType == EnumSaveType.Resolution)
+                insertConnection = CreateBestDataBase();
+            pWriteDatabase = new WriteDatabase
+            {
+                Conn = insertConnection,
+                TileCount = tiles.Count
+            };
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
@@ -812,19 +823,10 @@ namespace Raster2KOTiles
                      TopRasterInfo = topRaster,
                      CompressRate = CompressRate,
                  };
+                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.Dowork();
                 readRasterList.Add(readRaster);
             }
-            SQLiteConnection insertConnection = null;
-            if (this.SaveType == EnumSaveType.Level)
-                insertConnection = CreateDataBase();
-            else if (this.SaveType == EnumSaveType.Resolution)
-                insertConnection = CreateBestDataBase();
-            pWriteDatabase = new WriteDatabase
-            {
-                Conn = insertConnection,
-                TileCount = tiles.Count
-            };
             pWriteDatabase.Done += (s, e) =>
             {
                 if (topRaster != null) topRaster.Dispose();
@@ -880,6 +882,16 @@ namespace Raster2KOTiles
             int index1 = 0;
             int nums = tiles.Count / threadnumber;
             if (topRasterDs != null) topRaster = RasterInfo.Create(topRasterDs);
+            SQLiteConnection insertConnection = null;
+            if (this.SaveType == EnumSaveType.Level)
+                insertConnection = CreateDataBase();
+            else if (this.SaveType == EnumSaveType.Resolution)
+                insertConnection = CreateBestDataBase();
+            pWriteDatabase = new WriteDatabase
+            {
+                Conn = insertConnection,
+                TileCount = tiles.Count
+            };
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
@@ -893,19 +905,10 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     CompressRate = CompressRate,
                 };
+                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.DoworkNoThread();
                 readRasterList.Add(readRaster);
             }
-            SQLiteConnection insertConnection = null;
-            if (this.SaveType == EnumSaveType.Level)
-                insertConnection = CreateDataBase();
-            else if (this.SaveType == EnumSaveType.Resolution)
-                insertConnection = CreateBestDataBase();
-            pWriteDatabase = new WriteDatabase
-            {
-                Conn = insertConnection,
-                TileCount = tiles.Count
-            };
             pWriteDatabase.Done += (s, e) =>
             {
                 if (topRaster != null) topRaster.Dispose();
@@ -1327,6 +1330,12 @@ namespace Raster2KOTiles
             //计算需要读取的瓦片信息
             int index1 = 0;
             int nums = tiles.Count / threadnumber;
+            SQLiteConnection insertConnection = CreateBestDataBase();
+            pWriteDatabase = new WriteDatabase
+            {
+                Conn = insertConnection,
+                TileCount = tiles.Count
+            };
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
@@ -1340,15 +1349,10 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     BestResolution = BestResolution
                 };
+                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.DoworkBestResolution();
                 readRasterList.Add(readRaster);
             }
-            SQLiteConnection insertConnection = CreateBestDataBase();
-            pWriteDatabase = new WriteDatabase
-            {
-                Conn = insertConnection,
-                TileCount = tiles.Count
-            };
             pWriteDatabase.Done += (s, e) =>
             {
                 // Here the completion event fires before the mask is released, unlike in the other
@@ -1386,6 +1390,12 @@ namespace Raster2KOTiles
             //计算需要读取的瓦片信息
             int index1 = 0;
             int nums = tiles.Count / threadnumber;
+            SQLiteConnection insertConnection = CreateBestDataBase();
+            pWriteDatabase = new WriteDatabase
+            {
+                Conn = insertConnection,
+                TileCount = tiles.Count
+            };
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
@@ -1399,15 +1409,10 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     BestResolution = BestResolution
                 };
+                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.DoworkBestResolution();
                 readRasterList.Add(readRaster);
             }
-            SQLiteConnection insertConnection = CreateBestDataBase();
-            pWriteDatabase = new WriteDatabase
-            {
-                Conn = insertConnection,
-                TileCount = tiles.Count
-            };
             pWriteDatabase.Done += (s, e) =>
             {
                 CreatDown(s, e);
@@ -1450,7 +1455,7 @@ namespace Raster2KOTiles
                     }
                 }
 
-                return tileInfos;
+                return CompareIntersect != null ? CompareIntersect(tileInfos) : tileInfos;
             }
             catch (Exception e)
             {

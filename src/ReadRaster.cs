@@ -7,6 +7,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Envelope = MBTiles.Envelope;
 
 namespace Raster2KOTiles
 {
@@ -723,7 +724,7 @@ namespace Raster2KOTiles
         }
 
         /// <summary>
-        /// Finished tiles go into doneList here, but this method never raises Event2.
+        /// Finished tiles are handed on through Event2 in batches, as read() does.
         /// </summary>
         private void ReadBestResolution()
         {
@@ -740,8 +741,18 @@ namespace Raster2KOTiles
                 finally
                 {
                     doneList.Add(tile);
+                    if (doneList.Count > 20)
+                    {
+                        Event2?.Invoke(doneList.ToArray(), null);
+                        doneList.Clear();
+                    }
                 }
 
+            }
+            if (doneList.Count > 0)
+            {
+                Event2?.Invoke(doneList.ToArray(), null);
+                doneList.Clear();
             }
             Console.WriteLine(doThread.Name + "结束");
         }

@@ -1,4 +1,5 @@
 using OSGeo.OGR;
+using Envelope = MBTiles.Envelope;
 
 namespace Raster2KOTiles
 {

@@ -438,8 +438,9 @@ namespace Raster2KOTiles
         public void SetLayerInfos(List<LayerInfo> layerInfos)
         {
             listBoxVector.Items.Clear();
-            listBoxFileList.Items.AddRange(layerInfos.ToArray());
+            listBoxVector.Items.AddRange(layerInfos.ConvertAll(p => string.IsNullOrEmpty(p.LayerName) ? p.LayerSourcePath : p.LayerSourcePath + "/" + p.LayerName).ToArray());
 
+            if (selectMdbLayer == null) selectMdbLayer = new List<LayerInfo>();
             selectMdbLayer.Clear();
             selectMdbLayer.AddRange(layerInfos);
         }
@@ -510,8 +511,8 @@ namespace Raster2KOTiles
                         foreach (var item in f.SelectVectorNames)
                         {
                             // This "path/layerName" text is also the key that btnCutOk_Click and
-                            // GetVector use to find the LayerInfo again. A "/" in an entry marks
-                            // it as a layer chosen from an mdb file.
+                            // GetVector use to find the LayerInfo again. Only an entry equal to the
+                            // "path/layerName" of a chosen layer counts as a layer of an mdb file.
                             listBoxVector.Items.Add(item.LayerSourcePath + "/" + item.LayerName);
                         }
                     }
@@ -662,7 +663,7 @@ namespace Raster2KOTiles
                 List<LayerInfo> list = new List<LayerInfo>();
                 foreach (var item in listBoxVector.Items)
                 {
-                    if (item.ToString().Contains("/"))
+                    if (selectMdbLayer != null && selectMdbLayer.Exists(p => p.LayerSourcePath + "/" + p.LayerName == item.ToString()))
                     {
                         // Finds the mdb layer whose display text matches this entry. Entries with
                         // no match are skipped, not added.
@@ -856,7 +857,7 @@ namespace Raster2KOTiles
                 List<LayerInfo> list = new List<LayerInfo>();
                 foreach (var item in listBoxVector.Items)
                 {
-                    if (item.ToString().Contains("/"))
+                    if (selectMdbLayer != null && selectMdbLayer.Exists(p => p.LayerSourcePath + "/" + p.LayerName == item.ToString()))
                     {
                         var find = selectMdbLayer.Find(p => p.LayerSourcePath + "/" + p.LayerName == item.ToString());
                         if (find != null) list.Add(new LayerInfo() { LayerSourcePath = find.LayerSourcePath, LayerIndex = 0, LayerName = find.LayerName });
@@ -923,7 +924,7 @@ namespace Raster2KOTiles
              selectMdbLayer = new List<LayerInfo>();
             if (taskEntity.LayerInfos != null && taskEntity.LayerInfos.Count > 0)
             {
-                 listBoxFileList.Items.AddRange(taskEntity.LayerInfos.ToArray());
+                listBoxVector.Items.AddRange(taskEntity.LayerInfos.ConvertAll(p => string.IsNullOrEmpty(p.LayerName) ? p.LayerSourcePath : p.LayerSourcePath + "/" + p.LayerName).ToArray());
                 selectMdbLayer.AddRange( taskEntity.LayerInfos);
             }
             if (taskEntity.RasterPaths!=null && taskEntity.RasterPaths.Count>0)

@@ -4,6 +4,7 @@ using OSGeo.OSR;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Envelope = MBTiles.Envelope;
 
 namespace Raster2KOTiles
 {
