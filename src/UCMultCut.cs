@@ -125,6 +125,7 @@ namespace Raster2KOTiles
                 }
                 catch (Exception ex)
                 {
+                    SetState(false);
                     MessageBox.Show(ex.Message, "参数设置异常");
                     return;
                 }
@@ -175,8 +176,8 @@ namespace Raster2KOTiles
                 try
                 {
                     pMergeRaster.CreateMulFilesKOTiles(sourcefileList, threadNum, null);
-                    // Marks the panel as running after the call returns. Only the CreatDown
-                    // handler sets it back to idle and shows the elapsed time.
+                    // Marks the panel as running after the call returns. The CreatDown handler
+                    // sets it back to idle and shows the elapsed time; a failed start does so below.
                     SetState(true);
                 }
                 catch (Exception ex)
@@ -185,6 +186,7 @@ namespace Raster2KOTiles
                     // finishing.
                     if (DownTime != null) DownTime(DateTime.Now, 0);
 
+                    SetState(false);
                     MessageBox.Show(ex.Message, "提示");
                 }
             }));

@@ -13,7 +13,7 @@ namespace UCMultCutHost
         static void Main()
         {
             Application.EnableVisualStyles();
-            Form form = new Form { Text = "栅格切片", ClientSize = new System.Drawing.Size(649, 365) };
+            Form form = new Form { Text = "栅格切片", ClientSize = new System.Drawing.Size(800, 460) };
             UCMultCut ucMultCut = new UCMultCut { Dock = DockStyle.Fill };
             form.Controls.Add(ucMultCut);
             form.FormClosing += ucMultCut.OnFormClosing;

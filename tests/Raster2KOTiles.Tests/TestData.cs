@@ -89,14 +89,14 @@ namespace Raster2KOTiles.Tests
         /// Answers the next modal window this thread shows (a message box or a dialog) with the
         /// action, from a timer that ticks inside its modal loop.
         /// </summary>
-        public static void Answer(Action<Form> action)
+        public static void Answer(Action<Form> action, Type type = null)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
                 foreach (Form form in Application.OpenForms)
                 {
-                    if (!form.Modal) continue;
+                    if (!form.Modal || (type != null && !type.IsInstanceOfType(form))) continue;
                     timer.Stop();
                     timer.Dispose();
                     action(form);
@@ -140,7 +140,7 @@ namespace Raster2KOTiles.Tests
 
         public Host()
         {
-            Form.ClientSize = new System.Drawing.Size(649, 365);
+            Form.ClientSize = new System.Drawing.Size(800, 460);
             Form.Controls.Add(Control);
             Form.FormClosing += Control.OnFormClosing;
             Form.Show();
