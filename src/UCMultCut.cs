@@ -667,8 +667,8 @@ namespace Raster2KOTiles
                 {
                     if (selectMdbLayer != null && selectMdbLayer.Exists(p => p.LayerSourcePath + "/" + p.LayerName == item.ToString()))
                     {
-                        // Finds the mdb layer whose display text matches this entry. Entries with
-                        // no match are skipped, not added.
+                        // Finds the mdb layer whose display text matches this entry. Entries that
+                        // match no chosen layer are taken below as whole files.
                         var find = selectMdbLayer.Find(p=>p.LayerSourcePath+"/"+p.LayerName== item.ToString());
                         if (find!=null) list.Add(new LayerInfo() { LayerSourcePath = find.LayerSourcePath,LayerIndex=0, LayerName=find.LayerName});
                     }
