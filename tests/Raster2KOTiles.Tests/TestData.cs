@@ -118,9 +118,13 @@ namespace Raster2KOTiles.Tests
             return () => text;
         }
 
-        /// <summary>Answers the next file dialog with these file names.</summary>
+        /// <summary>
+        /// Answers the next file dialog with these file names. The dialog opens in an empty folder:
+        /// in one with images, Mono's thumbnail thread can deadlock with the dialog closing.
+        /// </summary>
         public static void AnswerFileDialog(FileDialog dialog, params string[] names)
         {
+            dialog.InitialDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "kotiles-dialog")).FullName;
             Answer(form =>
             {
                 var field = typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance);
