@@ -35,8 +35,8 @@ namespace Raster2KOTiles
         // 矢量数据列表
         private List<LayerInfo> selectMdbLayer = null;
         /// <summary>
-        /// The merged and buffered boundary layer. It is written by the worker thread and read when
-        /// the tiler is set up.
+        /// The merged and buffered boundary layer. It is written by the worker thread and handed to
+        /// the next tiler made, which owns and disposes it from then on.
         /// </summary>
         private Layer toplayer = null;
 
@@ -62,6 +62,8 @@ namespace Raster2KOTiles
             this.Invoke(new MethodInvoker(() =>
             {
                 pMergeRaster = new MultRaster2MBTiles();
+                pMergeRaster.TopLayer = toplayer;
+                toplayer = null;
                 List<string> sourcefileList = new List<string>();
 
                 // 设置线程数
@@ -91,7 +93,6 @@ namespace Raster2KOTiles
                     pMergeRaster.Level = Convert.ToInt32(txtLevel.Text);
                     pMergeRaster.TiledSize = Convert.ToInt32(txtPicSize.Text);
                     pMergeRaster.MBTilesPath = txtSaveFilePath.Text;
-                    pMergeRaster.TopLayer = toplayer;
                     pMergeRaster.SaveType = saveType;
 
                     // Maps the compression choice to the tiler's rate: 高 gives 25, 中 gives 40, 低
@@ -503,13 +504,12 @@ namespace Raster2KOTiles
                     FrmSelectLayer f = new FrmSelectLayer();
                     f.VectorPaths = mdbFiles;
                     f.Owner = Parent as Form;
-                    // The list is replaced on every add, so after a later add (or a cancelled
-                    // dialog) only the latest selection can be matched by the lookups on the "/"
-                    // entries.
-                    selectMdbLayer = new List<LayerInfo>();
+                    // Each add's choice joins those of earlier adds, so the lookups on the "/"
+                    // entries still find the layers chosen before.
+                    if (selectMdbLayer == null) selectMdbLayer = new List<LayerInfo>();
                     if (f.ShowDialog() == DialogResult.OK)
                     {
-                        selectMdbLayer = f.SelectVectorNames;
+                        selectMdbLayer.AddRange(f.SelectVectorNames);
                         foreach (var item in f.SelectVectorNames)
                         {
                             // This "path/layerName" text is also the key that btnCutOk_Click and
@@ -574,6 +574,8 @@ namespace Raster2KOTiles
         private void CreateKotiles(TaskDescribeEntity paramsEntity, MBTiles.Envelope envelopeCut=null)
         {
             pMergeRaster = new MultRaster2MBTiles();
+            pMergeRaster.TopLayer = toplayer;
+            toplayer = null;
             List<string> sourcefileList = new List<string>();
 
             // 设置线程数
@@ -603,7 +605,6 @@ namespace Raster2KOTiles
                 pMergeRaster.Level = paramsEntity.Level >bestlevel? bestlevel: paramsEntity.Level;
                 pMergeRaster.TiledSize = paramsEntity.TileSize;
                 pMergeRaster.MBTilesPath = paramsEntity.TaskPath;
-                pMergeRaster.TopLayer = toplayer;
                 pMergeRaster.SaveType = EnumSaveType.Level;
 
                 // 设置保存路径
@@ -754,6 +755,8 @@ namespace Raster2KOTiles
         private void UnionCallBackMul(TaskDescribeEntity taskEnity)
         {
             pMergeRaster = new MultRaster2MBTiles();
+            pMergeRaster.TopLayer = toplayer;
+            toplayer = null;
 
             // 设置线程数
             int threadNum = 1;
@@ -778,7 +781,6 @@ namespace Raster2KOTiles
                 pMergeRaster.Level = taskEnity.Level;
                 pMergeRaster.TiledSize = taskEnity.TileSize;
                 pMergeRaster.MBTilesPath = taskEnity.TaskPath;
-                pMergeRaster.TopLayer = toplayer;
                 pMergeRaster.SaveType = saveType;
                 // 设置保存路径
                 if (string.IsNullOrEmpty(taskEnity.TaskPath))

@@ -94,25 +94,29 @@ namespace Raster2KOTiles.Tests
             {
                 TestData.AnswerFileDialog(host.Get<OpenFileDialog>("openFileDialog2"), Shapefile);
                 host.Click("btnAddVector");
-                TestData.AnswerFileDialog(host.Get<OpenFileDialog>("openFileDialog2"), Mdb);
                 List<string> offered = null;
-                TestData.Answer(form =>
+                // Two adds of the mdb file, choosing roads and then parcels.
+                foreach (int chosen in new[] { 1, 0 })
                 {
-                    var layers = (CheckedListBox)typeof(FrmSelectLayer).GetField("checkedListBoxLayer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                    offered = layers.Items.Cast<string>().ToList();
-                    layers.SetItemChecked(1, true);
-                    ((Button)typeof(FrmSelectLayer).GetField("btnOk", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
-                }, typeof(FrmSelectLayer));
-                host.Click("btnAddVector");
+                    TestData.AnswerFileDialog(host.Get<OpenFileDialog>("openFileDialog2"), Mdb);
+                    TestData.Answer(form =>
+                    {
+                        var layers = (CheckedListBox)typeof(FrmSelectLayer).GetField("checkedListBoxLayer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                        offered = layers.Items.Cast<string>().ToList();
+                        layers.SetItemChecked(chosen, true);
+                        ((Button)typeof(FrmSelectLayer).GetField("btnOk", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
+                    }, typeof(FrmSelectLayer));
+                    host.Click("btnAddVector");
+                }
 
                 Assert.Equal(new[] { Mdb + "/parcels", Mdb + "/roads" }, offered);
-                Assert.Equal(new[] { Shapefile, Mdb + "/roads" }, host.Items("listBoxVector"));
+                Assert.Equal(new[] { Shapefile, Mdb + "/roads", Mdb + "/parcels" }, host.Items("listBoxVector"));
                 var layerInfos = host.Control.TaskParams.LayerInfos;
-                Assert.Equal(new[] { Shapefile + "/", Mdb + "/roads" }, layerInfos.Select(l => l.LayerSourcePath + "/" + l.LayerName));
+                Assert.Equal(new[] { Shapefile + "/", Mdb + "/roads", Mdb + "/parcels" }, layerInfos.Select(l => l.LayerSourcePath + "/" + l.LayerName));
 
                 host.Get<ListBox>("listBoxVector").SelectedIndex = 0;
                 host.Click("btnDelVector");
-                Assert.Equal(new[] { Mdb + "/roads" }, host.Items("listBoxVector"));
+                Assert.Equal(new[] { Mdb + "/roads", Mdb + "/parcels" }, host.Items("listBoxVector"));
             }
         }
 
@@ -154,14 +158,21 @@ namespace Raster2KOTiles.Tests
         [Fact]
         public void StartWithAShapefileMasksTheTilesToItsBufferedBoundary()
         {
-            string output = TestData.NewOutput();
+            string output = TestData.NewOutput(), unmasked = TestData.NewOutput();
             using (var host = Prepared(output))
             {
                 host.Get<ListBox>("listBoxVector").Items.Add(Shapefile);
                 host.Set("txtBuffer", "20");
                 host.Click("btnOk");
                 Assert.True(TestData.Until(() => host.Text("lbTips").StartsWith("耗时")));
+
+                // A later run with the vector list emptied has no boundary.
+                host.Get<ListBox>("listBoxVector").Items.Clear();
+                host.Control.SetSaveFilePath(unmasked);
+                host.Click("btnOk");
+                Assert.True(TestData.Until(() => !host.Control.IsProcessing));
             }
+            Assert.Equal(19, TestData.TileKeys(unmasked).Count);
             Assert.Equal(MaskedTiles, TestData.TileKeys(output));
             // Tile 2/0/0 spans 500000..500776 x 3999776..4000552; the boundary only its bottom rows.
             Assert.Equal(0, Alpha(output, "2/0/0", 100, 100));
@@ -232,39 +243,40 @@ namespace Raster2KOTiles.Tests
         public void CutRasterToKotilesMasksToTheGeometriesOrCutsTheWholeRasters()
         {
             var geometries = UnionVector.GetVectorLayerFeatures(new List<LayerInfo> { new LayerInfo { LayerSourcePath = Shapefile } }).Select(f => f.Shape.GetGeometryRef()).ToList();
-            foreach (bool masked in new[] { true, false })
+            // One control, as a host calls it: the run without geometries comes after a masked one.
+            using (var host = new Host())
             {
-                string output = TestData.NewOutput();
-                double seconds = -1;
-                using (var host = new Host())
+                foreach (bool masked in new[] { true, false })
                 {
+                    string output = TestData.NewOutput();
+                    double seconds = -1;
                     host.Control.DownTime += (time, cut) => seconds = cut;
                     var task = Task(output);
                     task.TileType = "png";
                     host.Control.CutRasterToKotiles(masked ? geometries : new List<Geometry>(), task);
                     Assert.True(TestData.Until(() => seconds >= 0));
+                    // The task's level 3 is capped at the rasters' best level 1: one tile, in which
+                    // pixel (82, 86) lies on the RGB raster between the two squares.
+                    Assert.Equal(new List<string> { "0/0/0" }, TestData.TileKeys(output));
+                    Assert.Equal(masked ? 0 : 255, Alpha(output, "0/0/0", 82, 86));
                 }
-                // The task's level 3 is capped at the rasters' best level 1: one tile, in which
-                // pixel (82, 86) lies on the RGB raster between the two squares.
-                Assert.Equal(new List<string> { "0/0/0" }, TestData.TileKeys(output));
-                Assert.Equal(masked ? 0 : 255, Alpha(output, "0/0/0", 82, 86));
             }
         }
 
         [Fact]
         public void CutRasterMulRunsTheTaskWithAndWithoutLayers()
         {
-            foreach (bool withLayers in new[] { false, true })
+            using (var host = new Host())
             {
-                string output = TestData.NewOutput();
-                double seconds = -1;
-                using (var host = new Host())
+                foreach (bool withLayers in new[] { true, false })
                 {
+                    string output = TestData.NewOutput();
+                    double seconds = -1;
                     host.Control.DownTime += (time, cut) => seconds = cut;
                     host.Control.CutRasterMul(Task(output, withLayers ? new List<LayerInfo> { new LayerInfo { LayerSourcePath = Shapefile } } : null));
                     Assert.True(TestData.Until(() => seconds >= 0));
+                    Assert.Equal(withLayers ? MaskedTiles.Count : 19, TestData.TileKeys(output).Count);
                 }
-                Assert.Equal(withLayers ? MaskedTiles.Count : 19, TestData.TileKeys(output).Count);
             }
         }
     }
