@@ -1205,7 +1205,7 @@ namespace Raster2KOTiles
                     // Pixel size grows steadily along this scan. The first r above bestResolution
                     // is paired with the previous value alevel, which is at or below it.
                     var r = e2.Width / s / Math.Pow(2, l);
-                    if (bestResolution < r && alevel < bestResolution)
+                    if (bestResolution < r && alevel <= bestResolution)
                     {
                         // When the previous candidate is nearer, the code steps back to it. Within
                         // a level that is s + 1; after s = 512 it is level l + 1 at size 256,

@@ -436,11 +436,12 @@ namespace Raster2KOTiles
         {
 
             // Tile pixel size comes from the fixed BestResolution instead of TiledSize: a
-            // 1000-unit-wide tile at 0.5 gives 2000 pixels.
+            // 1000-unit-wide tile at 0.5 gives 2000 pixels. The tile is as tall as its extent.
             int tileS = (int)( tile.Bound.Width / BestResolution);
-            byte[] tileBuffer = new byte[tileS * tileS * 4];
+            int tileH = (int)(tile.Bound.Height / BestResolution);
+            byte[] tileBuffer = new byte[tileS * tileH * 4];
             //先初始化为不透明白色
-            for (int i = 0; i < tileS * tileS; i++)
+            for (int i = 0; i < tileS * tileH; i++)
             {
                 tileBuffer[i * 4] = 255;
                 tileBuffer[i * 4 + 1] = 255;
@@ -540,7 +541,7 @@ namespace Raster2KOTiles
             int count = 0;
             // Counts transparent pixels, the opposite of CreateKOTiles; the JPEG test below
             // compares this count.
-            for (int i = 0; i < tileS * tileS; i++)
+            for (int i = 0; i < tileS * tileH; i++)
             {
                 if (tileBuffer[i * 4 + 3] == 0)
                 {
@@ -594,7 +595,7 @@ namespace Raster2KOTiles
 
             using (MemoryStream ms = new MemoryStream())
             {
-                var image = new Bitmap(tileS, tileS, PixelFormat.Format32bppArgb);
+                var image = new Bitmap(tileS, tileH, PixelFormat.Format32bppArgb);
                 try
                 {
                     BitmapData bitmapData = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
@@ -608,7 +609,7 @@ namespace Raster2KOTiles
                     }
                     // Saved as JPEG at default quality; CompressRate and pngquant are not used in
                     // this path.
-                    if (ImageFormat.Jpeg.Equals(ImgFormat) || count > tileS * (tileS - 1))
+                    if (ImageFormat.Jpeg.Equals(ImgFormat) || count > tileS * (tileH - 1))
 
                     {
                         image.Save(ms, ImageFormat.Jpeg);
@@ -624,6 +625,7 @@ namespace Raster2KOTiles
                     image.Dispose();
                 }
                 tile.Data = ms.ToArray();
+                tile.Resolution = resulotion;
             }
         }
 

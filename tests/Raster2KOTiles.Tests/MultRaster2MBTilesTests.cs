@@ -120,13 +120,20 @@ namespace Raster2KOTiles.Tests
             {
                 var tiler = Tiler();
                 tiler.BestResolution = 2;
-                tiler.VectorPaths = new List<LayerInfo> { new LayerInfo { LayerSourcePath = TestData.File("boundary.shp") } };
+                // A square feature and one taller than wide.
+                tiler.VectorPaths = new List<LayerInfo> { new LayerInfo { LayerSourcePath = TestData.File("layers.mdb"), LayerName = "roads" } };
                 if (encrypt) Run(tiler, () => tiler.CreateTilesBestResolutionEncrypt(TestData.Rasters(), 2));
                 else Run(tiler, () => tiler.CreateTilesBestResolution(TestData.Rasters(), 3));
 
-                var extents = TestData.Query(tiler.MBTilesPath, "select xmin, ymin, xmax, ymax, tile_data from tiles order by xmin")
-                    .Select(r => string.Join(",", r.Take(4).Select(Convert.ToDouble))).ToList();
-                Assert.Equal(new List<string> { "500100,3999300,500700,3999900", "501400,3998100,502000,3998700" }, extents);
+                var rows = TestData.Query(tiler.MBTilesPath, "select xmin, ymin, xmax, ymax, resolution, tile_data from tiles order by xmin");
+                var extents = rows.Select(r => r.Take(4).Select(Convert.ToDouble).ToArray()).ToList();
+                Assert.Equal(new List<string> { "501400,3998100,502000,3998700", "502200,3998100,502600,3999700" }, extents.Select(e => string.Join(",", e)));
+                for (int i = 0; i < rows.Count; i++)
+                {
+                    Assert.Equal(2.0, Convert.ToDouble(rows[i][4]));
+                    using (var image = Image.FromStream(new MemoryStream((byte[])rows[i][5])))
+                        Assert.Equal(new Size((int)(extents[i][2] - extents[i][0]) / 2, (int)(extents[i][3] - extents[i][1]) / 2), image.Size);
+                }
             }
         }
 
@@ -183,6 +190,11 @@ namespace Raster2KOTiles.Tests
             Assert.Equal(5, best);
             Assert.Equal(1, level);
             Assert.InRange(3105.0 / size / 2, 4.9, 5.1);
+
+            // 1024 pixels at 1 m: a level and size that give exactly 1 m.
+            best = MultRaster2MBTiles.GetBestLevelAndSize(new List<string> { TestData.File("exactfit.tif") }, out level, out size);
+            Assert.Equal(1, best);
+            Assert.Equal(1024, size << level);
 
             var error = Assert.Throws<Exception>(() => MultRaster2MBTiles.GetResolution(new List<string> { TestData.File("boundary.prj") }, 3, 256));
             Assert.EndsWith("读取异常", error.Message);
