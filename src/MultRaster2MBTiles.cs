@@ -596,6 +596,7 @@ namespace Raster2KOTiles
                 string outFilePath = Path.Combine(outputPath, outFileName + ".tiff");
                 Gdal.SetConfigOption("GDAL_FILENAME_IS_UTF8", "YES");
                 Dataset outDataset = Gdal.Warp(outFilePath, batches.ToArray(), new GDALWarpAppOptions(options), null, "project");
+                hBatch.Free();
 
                 inDataset.FlushCache();
                 inDataset.Dispose();
@@ -691,13 +692,16 @@ namespace Raster2KOTiles
                     RasterInfo raster = RasterInfo.Create(file);
                     if (converWebMercator)
                     {
-                        // When reprojecting, the raster opened above is replaced by the Web
-                        // Mercator result, as long as the warp returns a dataset.
+                        // When reprojecting, the raster opened above is closed and replaced by the
+                        // Web Mercator result, as long as the warp returns a dataset.
                         SpatialReference spaWM = new SpatialReference("");
                         spaWM.ImportFromEPSG(3857);
                         Dataset dataset = GdalWarp(file, spaWM);
                         if (dataset != null)
+                        {
+                            raster.Dispose();
                             raster = RasterInfo.Create(dataset);
+                        }
 
                     }
                     if (raster != null) Rasters.Add(raster);
@@ -755,7 +759,7 @@ namespace Raster2KOTiles
                 if (topRaster != null) topRaster.Dispose();
                 if (topRasterDs != null) { topRasterDs.Dispose(); topRasterDs = null; }
                 if (TopLayer != null) { TopLayer.Dispose(); TopLayer = null; }
-                CreatDown(s, e);
+                CreatDown?.Invoke(s, e);
             };
             pWriteDatabase.Report += (s, e) =>
             {
@@ -832,7 +836,7 @@ namespace Raster2KOTiles
                 if (topRaster != null) topRaster.Dispose();
                 if (topRasterDs != null) { topRasterDs.Dispose(); topRasterDs = null; }
                 if (TopLayer != null) { TopLayer.Dispose(); TopLayer = null; }
-                CreatDown(s, e);
+                CreatDown?.Invoke(s, e);
             };
             pWriteDatabase.Report += (s, e) =>
             {
@@ -914,7 +918,7 @@ namespace Raster2KOTiles
                 if (topRaster != null) topRaster.Dispose();
                 if (topRasterDs != null) { topRasterDs.Dispose(); topRasterDs = null; }
                 if (TopLayer != null) { TopLayer.Dispose(); TopLayer = null; }
-                CreatDown(s, e);
+                CreatDown?.Invoke(s, e);
             };
             pWriteDatabase.Report += (s, e) =>
             {
@@ -939,6 +943,8 @@ namespace Raster2KOTiles
             Dataset dataset = Gdal.OpenShared(inputFile, Access.GA_ReadOnly);
 
             SpatialReference reference = dataset.GetSpatialRef();
+            // A raster without a coordinate system cannot be warped; its dataset is closed first.
+            if (reference == null) { dataset.Dispose(); throw new Exception(inputFile + "没有坐标系统"); }
             Dataset resultDataset = null;
             if (reference.IsSame(tileSpatialReference, null) > 0)
             {
@@ -968,6 +974,8 @@ namespace Raster2KOTiles
                         });
 
                     resultDataset = Gdal.Warp(warpAppOptionsFile, new Dataset[] { dataset }, new GDALWarpAppOptions(vargs), progressDelegate, null);
+                    // The warped dataset lives in memory, so its VRT file is not kept in Temp.
+                    File.Delete(warpAppOptionsFile);
                 }
                 finally
                 {
@@ -1263,10 +1271,12 @@ namespace Raster2KOTiles
             try
             {
                 int err = Gdal.RasterizeLayer(topRasterDs, 1, new int[1] { 1 }, layer, IntPtr.Zero, IntPtr.Zero, 1, new double[1] { 255 }, new string[] { "ALL_TOUCHED=TRUE" }, myGDALProgressFuncDelegate, "callback");
+                // An empty or partial mask would hide tiles, so the run stops with the error.
+                if (err != 0) throw new Exception("遮挡图层栅格化失败");
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                MessageBox.Show(e.Message);
+                throw;
             }
         }
 
@@ -1326,7 +1336,7 @@ namespace Raster2KOTiles
                 }
             }
             //平铺区域裁剪
-            List<TileInfo> tiles = GetBestResTiles();
+            List<TileInfo> tiles = GetBestResTiles() ?? new List<TileInfo>();
             //计算需要读取的瓦片信息
             int index1 = 0;
             int nums = tiles.Count / threadnumber;
@@ -1357,7 +1367,7 @@ namespace Raster2KOTiles
             {
                 // Here the completion event fires before the mask is released, unlike in the other
                 // paths.
-                CreatDown(s, e);
+                CreatDown?.Invoke(s, e);
                 if (topRaster != null) topRaster.Dispose();
                 if (topRasterDs != null) { topRasterDs.Dispose(); topRasterDs = null; }
                 if (TopLayer != null) { TopLayer.Dispose(); TopLayer = null; }
@@ -1386,7 +1396,7 @@ namespace Raster2KOTiles
                 }
             }
             //平铺区域裁剪
-            List<TileInfo> tiles = GetBestResTiles();
+            List<TileInfo> tiles = GetBestResTiles() ?? new List<TileInfo>();
             //计算需要读取的瓦片信息
             int index1 = 0;
             int nums = tiles.Count / threadnumber;
@@ -1415,7 +1425,7 @@ namespace Raster2KOTiles
             }
             pWriteDatabase.Done += (s, e) =>
             {
-                CreatDown(s, e);
+                CreatDown?.Invoke(s, e);
                 if (topRaster != null) topRaster.Dispose();
                 if (topRasterDs != null) { topRasterDs.Dispose(); topRasterDs = null; }
                 if (TopLayer != null) { TopLayer.Dispose(); TopLayer = null; }
@@ -1435,8 +1445,8 @@ namespace Raster2KOTiles
         /// </summary>
         public List<LayerInfo> VectorPaths { get; set; }
         /// <summary>
-        /// Returns null when no vector layers are set. Otherwise it returns the tiles from every
-        /// layer concatenated, with 100 passed to each query.
+        /// Returns null when no vector layers are set, which the runs take as no tiles. Otherwise
+        /// it returns the tiles from every layer concatenated, with 100 passed to each query.
         /// </summary>
         private List<TileInfo> GetBestResTiles()
         {

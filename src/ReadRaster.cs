@@ -70,8 +70,8 @@ namespace Raster2KOTiles
                 try
                 {
                     RasterInfo rasterInfo = RasterInfo.Create(file);
-                    // The raster opened first is replaced by the warped one whenever the warp
-                    // returns a dataset.
+                    // The raster opened first is closed and replaced by the warped one whenever
+                    // the warp returns a dataset.
                     if (converWebMercator)
                     {
                         SpatialReference tileSpatialReference = new SpatialReference("");
@@ -79,6 +79,7 @@ namespace Raster2KOTiles
                       var dataset= GdalWarp(file, tileSpatialReference);
                         if (dataset != null)
                         {
+                            rasterInfo.Dispose();
                             rasterInfo = RasterInfo.Create(dataset);
                         }
                     }
@@ -98,6 +99,8 @@ namespace Raster2KOTiles
             Dataset ds = Gdal.OpenShared(inputFile, Access.GA_ReadOnly);
             //获取坐标系统
             SpatialReference sr = ds.GetSpatialRef();
+            // A raster without a coordinate system cannot be warped; its dataset is closed first.
+            if (sr == null) { ds.Dispose(); throw new Exception(inputFile + "没有坐标系统"); }
 
             Dataset tds;
             // Input already in the target system is used as it is, so no VRT is written.
@@ -114,8 +117,8 @@ namespace Raster2KOTiles
                     {
                         Directory.CreateDirectory(path);
                     }
-                    // Each warp writes its own uniquely named VRT into Temp, and nothing here
-                    // deletes those files.
+                    // Each warp writes its own uniquely named VRT into Temp. The warped dataset
+                    // lives in memory, so the file is deleted once the warp returns.
                     string vrtPath = Path.Combine(path, Guid.NewGuid().ToString().Replace("-", "") + ".VRT");
                     tileSpatialReference.ExportToWkt(out string tilewkt, null);
                     // The output is a VRT, so resampling happens lazily as tiles are read rather
@@ -127,6 +130,7 @@ namespace Raster2KOTiles
                         return 1;
                     };
                     tds = Gdal.Warp(vrtPath, new Dataset[] { ds }, new GDALWarpAppOptions(options), callback, null);
+                    File.Delete(vrtPath);
                 }
                 finally { ds.Dispose(); }
             }
@@ -539,11 +543,11 @@ namespace Raster2KOTiles
 
             }
             int count = 0;
-            // Counts transparent pixels, the opposite of CreateKOTiles; the JPEG test below
-            // compares this count.
+            // Counts opaque pixels, as CreateKOTiles does; the JPEG test below compares this
+            // count, so only a nearly opaque tile loses its alpha to JPEG.
             for (int i = 0; i < tileS * tileH; i++)
             {
-                if (tileBuffer[i * 4 + 3] == 0)
+                if (tileBuffer[i * 4 + 3] != 0)
                 {
                     count++;
                 }
@@ -607,8 +611,8 @@ namespace Raster2KOTiles
                     {
                         image.UnlockBits(bitmapData);
                     }
-                    // Saved as JPEG at default quality; CompressRate and pngquant are not used in
-                    // this path.
+                    // Nearly opaque tiles, or JPEG chosen, are saved as JPEG at default quality;
+                    // CompressRate and pngquant are not used in this path.
                     if (ImageFormat.Jpeg.Equals(ImgFormat) || count > tileS * (tileH - 1))
 
                     {
@@ -702,8 +706,9 @@ namespace Raster2KOTiles
                 try
                 {
                     // Thread.Abort ends the worker at any point, so a batch collected but not yet
-                    // sent is lost.
+                    // sent is lost. The join waits until it no longer reads the rasters.
                     doThread.Abort();
+                    doThread.Join();
                 }
                 catch
                 {
@@ -713,7 +718,7 @@ namespace Raster2KOTiles
                     doThread = null;
                 }
             }
-
+            foreach (var raster in Rasters) raster.Dispose();
         }
 
         public void DoworkBestResolution()

@@ -13,6 +13,7 @@ namespace Raster2KOTiles
         /// <param name="disposing">如果应释放托管资源，为 true；否则为 false。</param>
         protected override void Dispose(bool disposing)
         {
+            if (disposing) Dispose();
             if (disposing && (components != null))
             {
                 components.Dispose();

@@ -544,7 +544,22 @@ namespace Raster2KOTiles
 
         private void UnionLayers(object obj)
         {
-            toplayer = UnionVector.UnionVectorLayers(obj as List<LayerInfo>, distance);
+            try
+            {
+                toplayer = UnionVector.UnionVectorLayers(obj as List<LayerInfo>, distance);
+            }
+            catch (Exception ex)
+            {
+                // A failed merge ends the run as a failed start does: DownTime gets 0, the panel
+                // is unlocked and the error is shown, all on the UI thread.
+                this.Invoke(new MethodInvoker(() =>
+                {
+                    if (DownTime != null) DownTime(DateTime.Now, 0);
+                    SetState(false);
+                    MessageBox.Show(ex.Message, "提示");
+                }));
+                return;
+            }
 
             UnionCallBack();
         }
@@ -552,23 +567,30 @@ namespace Raster2KOTiles
         private void CreateLayer(object obj)
         {
             List<Geometry> list = obj as List<Geometry>;
-
-            toplayer = UnionVector.CreateLayer(list, distance);
-
-            // geo starts as null and each geometry is unioned in turn. The caller only comes here
-            // with a non-empty list, so geo is set before GetEnvelope.
-            Geometry geo = null;
-            foreach (var item in list)
+            try
             {
-                geo = UnionVector.UnionGeometry(geo, item);
+                toplayer = UnionVector.CreateLayer(list, distance);
+
+                // geo starts as null and each geometry is unioned in turn. The caller only comes
+                // here with a non-empty list, so geo is set before GetEnvelope.
+                Geometry geo = null;
+                foreach (var item in list)
+                {
+                    geo = UnionVector.UnionGeometry(geo, item);
+                }
+
+                Envelope envelope1 = new Envelope();
+                geo.GetEnvelope(envelope1);
+
+                // The OGR envelope's MinX/MaxX/MinY/MaxY map to XMin/XMax/YMin/YMax of the tiler's
+                // envelope, which bounds the area cut.
+                CreateKotiles(taskParamsEntity, new MBTiles.Envelope() { XMax = envelope1.MaxX, XMin = envelope1.MinX, YMax = envelope1.MaxY, YMin = envelope1.MinY });
             }
-
-            Envelope envelope1 = new Envelope();
-            geo.GetEnvelope(envelope1);
-
-            // The OGR envelope's MinX/MaxX/MinY/MaxY map to XMin/XMax/YMin/YMax of the tiler's
-            // envelope, which bounds the area cut.
-            CreateKotiles(taskParamsEntity, new MBTiles.Envelope() { XMax = envelope1.MaxX, XMin = envelope1.MinX, YMax = envelope1.MaxY, YMin = envelope1.MinY });
+            catch (Exception)
+            {
+                // No caller can catch on this worker thread, so DownTime with 0 tells the failure.
+                if (DownTime != null) DownTime(DateTime.Now, 0);
+            }
         }
 
         private void CreateKotiles(TaskDescribeEntity paramsEntity, MBTiles.Envelope envelopeCut=null)
@@ -710,7 +732,7 @@ namespace Raster2KOTiles
                 this.taskParamsEntity = paramsEntity;
                 saveType = EnumSaveType.Level;
                 // With no geometries the tiles are built on the caller's thread. Otherwise the
-                // work moves to a worker thread, and its exceptions do not reach this catch.
+                // work moves to a worker thread, whose errors reach DownTime as 0 instead.
                 if (geometrys == null || geometrys.Count <= 0)
                 {
                     CreateKotiles(taskParamsEntity);
@@ -731,9 +753,17 @@ namespace Raster2KOTiles
         private void UnionLayersMul(object obj)
         {
             TaskDescribeEntity taskEnity = obj as TaskDescribeEntity;
-            toplayer = UnionVector.UnionVectorLayers(taskEnity.LayerInfos, distance);
+            try
+            {
+                toplayer = UnionVector.UnionVectorLayers(taskEnity.LayerInfos, distance);
 
-            UnionCallBackMul(taskEnity);
+                UnionCallBackMul(taskEnity);
+            }
+            catch (Exception)
+            {
+                // No caller can catch on this worker thread, so DownTime with 0 tells the failure.
+                if (DownTime != null) DownTime(DateTime.Now, 0);
+            }
         }
         public void CutRasterMul(TaskDescribeEntity taskEnity)
         {
@@ -952,8 +982,8 @@ namespace Raster2KOTiles
         }
 
         /// <summary>
-        /// Releases the tiler and the boundary layer. The designer's Dispose(bool) releases the
-        /// components.
+        /// Releases the tiler and the boundary layer. The designer's Dispose(bool) calls it when
+        /// the control is disposed, then releases the components.
         /// </summary>
         public void Dispose()
         {

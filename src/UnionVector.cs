@@ -49,21 +49,19 @@ namespace Raster2KOTiles
             while ((feature = layer.GetNextFeature()) != null)
             {
                 Geometry geom = feature.GetGeometryRef();
-                try
-                {
-                    // A feature whose union throws is skipped and the merged result keeps what it
-                    // had so far.
-                    resGeom = resGeom.Union(geom);
-                }
-                catch { continue; }
+                // A feature without geometry adds nothing. A union that throws is passed on, so
+                // the merged area is never silently short of a feature.
+                if (geom == null) continue;
+                resGeom = resGeom == null ? geom : resGeom.Union(geom);
             }
             return resGeom;
         }
 
         public static Geometry UnionGeometry(Geometry geometry1,Geometry geometry2)
         {
-            // Either argument may be null; a null first argument hands back the second unchanged.
+            // Either argument may be null; a null argument hands back the other unchanged.
             if (geometry1 == null) return geometry2;
+            if (geometry2 == null) return geometry1;
 
             return geometry1.Union(geometry2);
         }
@@ -80,17 +78,30 @@ namespace Raster2KOTiles
             Gdal.SetConfigOption("GDAL_FILENAME_IS_UTF8", "YES");
             Gdal.SetConfigOption("SHAPE_ENCODING", "UTF-8");
             List<Layer> layers = new List<Layer>();
-            foreach (var item in layerPaths)
+            List<DataSource> datasources = new List<DataSource>();
+            try
             {
-                // Sources are opened read-only and left open, because the returned layers depend
-                // on their data sources.
-                var datasource=Ogr.Open(item.LayerSourcePath, 0);
-                if (string.IsNullOrEmpty(item.LayerName))
-                    layers.Add(datasource.GetLayerByIndex(0));
-                else
-                    layers.Add(datasource.GetLayerByName(item.LayerName));
+                foreach (var item in layerPaths)
+                {
+                    // Sources are opened read-only and stay open while their layers are merged;
+                    // the merged layer lives in memory, so they are closed after it. A name that
+                    // the source lacks stops the merge with an error naming it.
+                    var datasource=Ogr.Open(item.LayerSourcePath, 0);
+                    datasources.Add(datasource);
+                    Layer layer;
+                    if (string.IsNullOrEmpty(item.LayerName))
+                        layer = datasource.GetLayerByIndex(0);
+                    else
+                        layer = datasource.GetLayerByName(item.LayerName);
+                    if (layer == null) throw new Exception(item.LayerSourcePath + "中没有图层" + item.LayerName);
+                    layers.Add(layer);
+                }
+                return UnionVectorLayers(layers, distance);
             }
-            return UnionVectorLayers(layers, distance);
+            finally
+            {
+                foreach (var datasource in datasources) datasource.Dispose();
+            }
         }
 
         /// <summary>
@@ -237,6 +248,8 @@ namespace Raster2KOTiles
                 while ((feature = layer.GetNextFeature()) != null)
                 {
                     Geometry geometry = feature.GetGeometryRef();
+                    // A feature without geometry has no extent and gives no tile.
+                    if (geometry == null) continue;
                     geometry = geometry.Buffer(distance, 30);
                     geometry.GetEnvelope(envelope2);
                     // GetEnvelope fills the object it is given, so a fresh Envelope is made for

@@ -65,6 +65,15 @@ namespace Raster2KOTiles.Tests
             Assert.Equal(new[] { AllTiles, AllTiles }, reports.Last());
             Assert.Equal("false", TestData.Metadata(tiler.MBTilesPath)["Elrozo"]);
             Assert.Single(TestData.Query(tiler.MBTilesPath, "select name from sqlite_master where name = 'tiles_index'"));
+
+            // A host that listens to Report alone: the end of the run raises CreatDown to nobody.
+            var quiet = Tiler();
+            int last = 0;
+            quiet.Report += (sum, current) => last = current;
+            quiet.CreateMulFilesKOTiles(TestData.Rasters(), 2, null);
+            Assert.True(TestData.Until(() => last == AllTiles));
+            Thread.Sleep(200);
+            Assert.Equal(FilledTiles, TestData.TileKeys(quiet.MBTilesPath).Count);
         }
 
         [Fact]
@@ -120,6 +129,7 @@ namespace Raster2KOTiles.Tests
             {
                 var tiler = Tiler();
                 tiler.BestResolution = 2;
+                tiler.ImgFormat = ImageFormat.Png;
                 // A square feature and one taller than wide.
                 tiler.VectorPaths = new List<LayerInfo> { new LayerInfo { LayerSourcePath = TestData.File("layers.mdb"), LayerName = "roads" } };
                 if (encrypt) Run(tiler, () => tiler.CreateTilesBestResolutionEncrypt(TestData.Rasters(), 2));
@@ -132,7 +142,12 @@ namespace Raster2KOTiles.Tests
                 {
                     Assert.Equal(2.0, Convert.ToDouble(rows[i][4]));
                     using (var image = Image.FromStream(new MemoryStream((byte[])rows[i][5])))
+                    {
                         Assert.Equal(new Size((int)(extents[i][2] - extents[i][0]) / 2, (int)(extents[i][3] - extents[i][1]) / 2), image.Size);
+                        // PNG is chosen: the square tile, all on the rasters, is opaque and goes to
+                        // JPEG; the tall one, transparent above the rasters, stays PNG.
+                        Assert.Equal(i == 0 ? ImageFormat.Jpeg : ImageFormat.Png, image.RawFormat);
+                    }
                 }
             }
         }

@@ -171,7 +171,28 @@ namespace Raster2KOTiles.Tests
                 host.Control.SetSaveFilePath(unmasked);
                 host.Click("btnOk");
                 Assert.True(TestData.Until(() => !host.Control.IsProcessing));
+
+                // A boundary that is no vector data: the merge fails, is shown and unlocks.
+                host.Get<ListBox>("listBoxVector").Items.Add(TestData.File("boundary.prj"));
+                var message = TestData.AnswerMessage();
+                host.Click("btnOk");
+                Assert.True(TestData.Until(() => message() != null));
+                Assert.False(host.Control.IsProcessing);
             }
+            // The tiler fails to start after it burned the mask (the output's folder is a file);
+            // the mask is released when the host form is disposed.
+            OSGeo.GDAL.Dataset mask;
+            using (var host = Prepared(TestData.File("rgbimage.tif") + "/x.kotiles"))
+            {
+                host.Get<ListBox>("listBoxVector").Items.Add(Shapefile);
+                var message = TestData.AnswerMessage();
+                host.Click("btnOk");
+                Assert.True(TestData.Until(() => message() != null));
+                Assert.False(host.Control.IsProcessing);
+                mask = (OSGeo.GDAL.Dataset)typeof(MultRaster2MBTiles).GetField("topRasterDs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Get<MultRaster2MBTiles>("pMergeRaster"));
+                Assert.Equal(310, mask.RasterXSize);
+            }
+            Assert.Throws<ObjectDisposedException>(() => mask.RasterXSize);
             Assert.Equal(19, TestData.TileKeys(unmasked).Count);
             Assert.Equal(MaskedTiles, TestData.TileKeys(output));
             // Tile 2/0/0 spans 500000..500776 x 3999776..4000552; the boundary only its bottom rows.
@@ -277,6 +298,11 @@ namespace Raster2KOTiles.Tests
                     Assert.True(TestData.Until(() => seconds >= 0));
                     Assert.Equal(withLayers ? MaskedTiles.Count : 19, TestData.TileKeys(output).Count);
                 }
+                // A layer that is no vector data fails on the worker thread: DownTime gets 0.
+                double failed = -1;
+                host.Control.DownTime += (time, cut) => failed = cut;
+                host.Control.CutRasterMul(Task(TestData.NewOutput(), new List<LayerInfo> { new LayerInfo { LayerSourcePath = TestData.File("boundary.prj") } }));
+                Assert.True(TestData.Until(() => failed == 0));
             }
         }
     }

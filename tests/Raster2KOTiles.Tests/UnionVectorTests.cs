@@ -44,6 +44,7 @@ namespace Raster2KOTiles.Tests
         {
             var geometries = Geometries(Boundary);
             Assert.Same(geometries[0], UnionVector.UnionGeometry(null, geometries[0]));
+            Assert.Same(geometries[0], UnionVector.UnionGeometry(geometries[0], null));
             var envelope = new OSGeo.OGR.Envelope();
             UnionVector.UnionGeometry(geometries[0], geometries[1]).GetEnvelope(envelope);
             Assert.Equal(501900, envelope.MaxX);
