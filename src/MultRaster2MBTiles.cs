@@ -737,7 +737,7 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     CompressRate = CompressRate
                 };
-                readRaster.Event2 += (d, e) =>
+                readRaster.TilesRead += (d, e) =>
                 {
                     // Tiles finished by any reader are forwarded to the single writer.
                     pWriteDatabase?.InsertDataRange(d as TileInfo[]);
@@ -827,7 +827,7 @@ namespace Raster2KOTiles
                      TopRasterInfo = topRaster,
                      CompressRate = CompressRate,
                  };
-                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
+                readRaster.TilesRead += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.Dowork();
                 readRasterList.Add(readRaster);
             }
@@ -909,7 +909,7 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     CompressRate = CompressRate,
                 };
-                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
+                readRaster.TilesRead += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.DoworkNoThread();
                 readRasterList.Add(readRaster);
             }
@@ -1359,7 +1359,7 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     BestResolution = BestResolution
                 };
-                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
+                readRaster.TilesRead += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.DoworkBestResolution();
                 readRasterList.Add(readRaster);
             }
@@ -1419,7 +1419,7 @@ namespace Raster2KOTiles
                     TopRasterInfo = topRaster,
                     BestResolution = BestResolution
                 };
-                readRaster.Event2 += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
+                readRaster.TilesRead += (d, e) => pWriteDatabase?.InsertDataRange(d as TileInfo[]);
                 readRaster.DoworkBestResolution();
                 readRasterList.Add(readRaster);
             }

@@ -13,7 +13,7 @@ namespace Raster2KOTiles
 {
     /// <summary>
     /// Renders a list of tiles from a set of rasters on one worker thread and reports finished
-    /// tiles in batches through Event2.
+    /// tiles in batches through TilesRead.
     /// </summary>
     class ReadRaster : IDisposable
     {
@@ -41,7 +41,6 @@ namespace Raster2KOTiles
         /// value clears the pixel to transparent.
         /// </summary>
         public RasterInfo TopRasterInfo { get; set; }
-        private bool isY = false;
 
         private List<TileInfo> doneList = new List<TileInfo>();
 
@@ -149,18 +148,18 @@ namespace Raster2KOTiles
             byte[] tileBuffer = new byte[TiledSize * TiledSize * 4];
             // Ground units per pixel from the tile width: a 256-pixel tile 2560 units wide gives
             // 10 units per pixel. Square pixels are assumed.
-            double resulotion = tile.Bound.Width / TiledSize;
+            double resolution = tile.Bound.Width / TiledSize;
             bool noblack = false;
             /*底图 */
             byte[] buffer = null;
-            System.Drawing.Rectangle tileR = new System.Drawing.Rectangle();
+            Rectangle tileR = new Rectangle();
             if (TopRasterInfo != null)
             {
                 Envelope envelopeTop = tile.Bound.Intersection(TopRasterInfo.Extent);
                 if (envelopeTop != null)
                 {
-                    System.Drawing.Rectangle rectTop = MultRaster2MBTiles.Envelope2Rect(TopRasterInfo, envelopeTop);
-                    tileR = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelopeTop, resulotion);
+                    Rectangle rectTop = MultRaster2MBTiles.Envelope2Rect(TopRasterInfo, envelopeTop);
+                    tileR = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelopeTop, resolution);
                     // One byte per pixel, because only band 1 of the mask is read, resampled to
                     // the tile's pixel grid.
                     buffer = new byte[tileR.Width * tileR.Height];
@@ -214,9 +213,9 @@ namespace Raster2KOTiles
                 else
                 {
 
-                    System.Drawing.Rectangle rasterR = MultRaster2MBTiles.Envelope2Rect(raster, envelope);
+                    Rectangle rasterR = MultRaster2MBTiles.Envelope2Rect(raster, envelope);
 
-                    System.Drawing.Rectangle rasterTileR = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelope, resulotion);
+                    Rectangle rasterTileR = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelope, resolution);
 
                     // Three or more bands are read as RGB from bands 1 to 3, and any other bands
                     // are ignored. One or two bands are read as grey from band 1.
@@ -346,10 +345,9 @@ namespace Raster2KOTiles
                 }
             }
             if (count < 1) return;
-            var dpix = TiledSize;
             using (MemoryStream ms = new MemoryStream())
             {
-                var image = new Bitmap(dpix, dpix, PixelFormat.Format32bppArgb);
+                var image = new Bitmap(TiledSize, TiledSize, PixelFormat.Format32bppArgb);
                 try
                 {
                     BitmapData bitmapData = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
@@ -397,7 +395,7 @@ namespace Raster2KOTiles
                 }
                 tile.Data = ms.ToArray();
                 // Resolution is set only on tiles that get Data.
-                tile.Resolution = resulotion;
+                tile.Resolution = resolution;
             }
 
 
@@ -441,18 +439,18 @@ namespace Raster2KOTiles
 
             // Tile pixel size comes from the fixed BestResolution instead of TiledSize: a
             // 1000-unit-wide tile at 0.5 gives 2000 pixels. The tile is as tall as its extent.
-            int tileS = (int)( tile.Bound.Width / BestResolution);
+            int tileW = (int)( tile.Bound.Width / BestResolution);
             int tileH = (int)(tile.Bound.Height / BestResolution);
-            byte[] tileBuffer = new byte[tileS * tileH * 4];
+            byte[] tileBuffer = new byte[tileW * tileH * 4];
             //先初始化为不透明白色
-            for (int i = 0; i < tileS * tileH; i++)
+            for (int i = 0; i < tileW * tileH; i++)
             {
                 tileBuffer[i * 4] = 255;
                 tileBuffer[i * 4 + 1] = 255;
                 tileBuffer[i * 4 + 2] = 255;
 
             }
-            double resulotion = BestResolution;
+            double resolution = BestResolution;
             /*切片范围*/
             foreach (var raster in Rasters)
             {
@@ -465,8 +463,8 @@ namespace Raster2KOTiles
                 else
                 {
 
-                    System.Drawing.Rectangle rasterR = MultRaster2MBTiles.Envelope2Rect(raster, envelope);
-                    System.Drawing.Rectangle tileR = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelope, resulotion);
+                    Rectangle rasterR = MultRaster2MBTiles.Envelope2Rect(raster, envelope);
+                    Rectangle tileR = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelope, resolution);
                     if (raster.Bands > 2)
                     {
                         byte[] buffer = new byte[tileR.Width * tileR.Height * 3];
@@ -489,7 +487,7 @@ namespace Raster2KOTiles
                                     // In this path only near-black counts as nodata, unlike
                                     // CreateKOTiles, which also skips pure white.
                                     if ((r < 5 && g < 5 && b < 5)) continue;
-                                    int tileIndex = tileR.X + i + (tileR.Y + j) * tileS;
+                                    int tileIndex = tileR.X + i + (tileR.Y + j) * tileW;
                                     tileBuffer[tileIndex * 4] = b;
                                     tileBuffer[tileIndex * 4 + 1] = g;
                                     tileBuffer[tileIndex * 4 + 2] = r;
@@ -523,7 +521,7 @@ namespace Raster2KOTiles
                                     byte b = buffer[index];
                                     if (b < 5) continue;
 
-                                    int tileIndex = tileR.X + i + (tileR.Y + j) * tileS;
+                                    int tileIndex = tileR.X + i + (tileR.Y + j) * tileW;
                                     tileBuffer[tileIndex * 4] = b;
                                     tileBuffer[tileIndex * 4 + 1] = b;
                                     tileBuffer[tileIndex * 4 + 2] = b;
@@ -545,7 +543,7 @@ namespace Raster2KOTiles
             int count = 0;
             // Counts opaque pixels, as CreateKOTiles does; the JPEG test below compares this
             // count, so only a nearly opaque tile loses its alpha to JPEG.
-            for (int i = 0; i < tileS * tileH; i++)
+            for (int i = 0; i < tileW * tileH; i++)
             {
                 if (tileBuffer[i * 4 + 3] != 0)
                 {
@@ -557,8 +555,8 @@ namespace Raster2KOTiles
                 Envelope envelopeTop = tile.Bound.Intersection(TopRasterInfo.Extent);
                 if (envelopeTop != null)
                 {
-                    System.Drawing.Rectangle rectTop = MultRaster2MBTiles.Envelope2Rect(TopRasterInfo, envelopeTop);
-                    System.Drawing.Rectangle tileRtop = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelopeTop, resulotion);
+                    Rectangle rectTop = MultRaster2MBTiles.Envelope2Rect(TopRasterInfo, envelopeTop);
+                    Rectangle tileRtop = MultRaster2MBTiles.Envelope2Rect(tile.Bound, envelopeTop, resolution);
                     byte[] buffer = new byte[tileRtop.Width * tileRtop.Height];
 
                     CPLErr eErr = TopRasterInfo.Dataset.GetRasterBand(1).ReadRaster(rectTop.X, rectTop.Y, rectTop.Width, rectTop.Height, buffer, tileRtop.Width, tileRtop.Height, 0, 0);
@@ -577,7 +575,7 @@ namespace Raster2KOTiles
                                 byte value = buffer[index];
                                 if (value <= 250)//运行边界区域为架空层事物
                                 {
-                                    int tileIndex = tileRtop.X + i + (tileRtop.Y + j) * tileS;
+                                    int tileIndex = tileRtop.X + i + (tileRtop.Y + j) * tileW;
                                     tileBuffer[tileIndex * 4] = 255;
                                     tileBuffer[tileIndex * 4 + 1] = 255;
                                     tileBuffer[tileIndex * 4 + 2] = 255;
@@ -599,7 +597,7 @@ namespace Raster2KOTiles
 
             using (MemoryStream ms = new MemoryStream())
             {
-                var image = new Bitmap(tileS, tileH, PixelFormat.Format32bppArgb);
+                var image = new Bitmap(tileW, tileH, PixelFormat.Format32bppArgb);
                 try
                 {
                     BitmapData bitmapData = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
@@ -613,7 +611,7 @@ namespace Raster2KOTiles
                     }
                     // Nearly opaque tiles, or JPEG chosen, are saved as JPEG at default quality;
                     // CompressRate and pngquant are not used in this path.
-                    if (ImageFormat.Jpeg.Equals(ImgFormat) || count > tileS * (tileH - 1))
+                    if (ImageFormat.Jpeg.Equals(ImgFormat) || count > tileW * (tileH - 1))
 
                     {
                         image.Save(ms, ImageFormat.Jpeg);
@@ -629,7 +627,7 @@ namespace Raster2KOTiles
                     image.Dispose();
                 }
                 tile.Data = ms.ToArray();
-                tile.Resolution = resulotion;
+                tile.Resolution = resolution;
             }
         }
 
@@ -654,10 +652,10 @@ namespace Raster2KOTiles
             read();
         }
 
-        public event EventHandler Event2;
+        public event EventHandler TilesRead;
 
         /// <summary>
-        /// Tiles that fail are still reported through Event2, with Data left null.
+        /// Tiles that fail are still reported through TilesRead, with Data left null.
         /// </summary>
         public void read()
         {
@@ -678,7 +676,7 @@ namespace Raster2KOTiles
                     // event args are null.
                     if (doneList.Count > 20)
                     {
-                        Event2?.Invoke(doneList.ToArray(), null);
+                        TilesRead?.Invoke(doneList.ToArray(), null);
                         doneList.Clear();
                     }
                 }
@@ -686,7 +684,7 @@ namespace Raster2KOTiles
             }
             if (doneList.Count > 0)
             {
-                Event2?.Invoke(doneList.ToArray(), null);
+                TilesRead?.Invoke(doneList.ToArray(), null);
                 doneList.Clear();
             }
             // Null-conditional here because read can also run without a worker thread through
@@ -731,7 +729,7 @@ namespace Raster2KOTiles
         }
 
         /// <summary>
-        /// Finished tiles are handed on through Event2 in batches, as read() does.
+        /// Finished tiles are handed on through TilesRead in batches, as read() does.
         /// </summary>
         private void ReadBestResolution()
         {
@@ -750,7 +748,7 @@ namespace Raster2KOTiles
                     doneList.Add(tile);
                     if (doneList.Count > 20)
                     {
-                        Event2?.Invoke(doneList.ToArray(), null);
+                        TilesRead?.Invoke(doneList.ToArray(), null);
                         doneList.Clear();
                     }
                 }
@@ -758,7 +756,7 @@ namespace Raster2KOTiles
             }
             if (doneList.Count > 0)
             {
-                Event2?.Invoke(doneList.ToArray(), null);
+                TilesRead?.Invoke(doneList.ToArray(), null);
                 doneList.Clear();
             }
             Console.WriteLine(doThread.Name + "结束");
