@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -222,7 +221,7 @@ namespace Raster2KOTiles
             }
             // Ground units covered by one tile pixel. For example, a 5120-unit tile at 256 px
             // gives 20 units per pixel.
-            double Extent = tile.Bound.Width / TiledSize;
+            double resolution = tile.Bound.Width / TiledSize;
             
             int count = 0;
             foreach (var raster in Rasters)
@@ -236,7 +235,7 @@ namespace Raster2KOTiles
                 //相交范围在栅格上的大小
                 Rectangle rasterRect = Envelope2Rect(raster, intersectExtent);
                 //相交范围在瓦片上的位置
-                Rectangle tileRect = Envelope2Rect(tile.Bound, intersectExtent, Extent);
+                Rectangle tileRect = Envelope2Rect(tile.Bound, intersectExtent, resolution);
                 if (raster.Bands > 2)
                 {
                     // Band-sequential buffer: band k of pixel i sits at i + (k - 1) * width *
@@ -429,7 +428,7 @@ namespace Raster2KOTiles
         /// example, 100 x 60 gives cdelta = 20, so Y grows by 20 at each end to make 100 x 100.
         /// When the height is the larger side, cdelta is negative, and subtracting it widens X.
         /// </summary>
-        private static Envelope GetExtentZ(Envelope e)
+        private static Envelope GetSquareExtent(Envelope e)
         {
             Envelope env = new Envelope
             {
@@ -474,7 +473,7 @@ namespace Raster2KOTiles
             rasterExtent = GetExtent();
             //layer范围转为正方形
             //考虑多个文件时，每个文件占据空白区域
-            maxExtent = GetExtentZ(rasterExtent);
+            maxExtent = GetSquareExtent(rasterExtent);
             //计算需要读取的瓦片信息
             List<TileInfo> tiles = GetAllTiles(maxExtent);
 
@@ -547,8 +546,8 @@ namespace Raster2KOTiles
                     insertCommand.ExecuteNonQuery();
                     // Pixels per metre at 96 dpi (96 / 0.0254). Multiplying by metres per pixel
                     // gives the scale denominator.
-                    const double curScreenDpi = 3779.527559055118; //当前屏幕dpi
-                    double scale = curScreenDpi * resolution;
+                    const double screenPixelsPerMetre = 3779.527559055118; //96 dpi 屏幕每米像素数
+                    double scale = screenPixelsPerMetre * resolution;
                     insertCommand.CommandText = string.Format(commandText, "Scale", EnCode(scale));
                     insertCommand.ExecuteNonQuery();
                     insertCommand.CommandText = string.Format(commandText, "Level", EnCode(Level));
@@ -576,27 +575,20 @@ namespace Raster2KOTiles
 
         //平铺，将文件投影到指定的投影类型下
 
-        public string ConvertProject(string inputPath, string outputPath, int wkt)
+        public string ConvertProject(string inputPath, string outputPath, int epsg)
         {
             try
             {
-                StringBuilder sb = new StringBuilder();
-
-                sb.AppendFormat(string.Format("-t_srs EPSG:{0}", wkt));
-                string[] options = Gdal.ParseCommandLine(sb.ToString());
+                string[] options = Gdal.ParseCommandLine(string.Format("-t_srs EPSG:{0}", epsg));
 
                 List<Dataset> batches = new List<Dataset>();
                 Dataset inDataset = Gdal.Open(inputPath, Access.GA_ReadOnly);
                 batches.Add(inDataset);
-                IntPtr[] batch = new IntPtr[1];
-                batch[0] = Dataset.getCPtr(inDataset).Handle;
-                GCHandle hBatch = GCHandle.Alloc(batch, GCHandleType.Pinned);
 
                 string outFileName = Path.GetFileNameWithoutExtension(inputPath);
                 string outFilePath = Path.Combine(outputPath, outFileName + ".tiff");
                 Gdal.SetConfigOption("GDAL_FILENAME_IS_UTF8", "YES");
                 Dataset outDataset = Gdal.Warp(outFilePath, batches.ToArray(), new GDALWarpAppOptions(options), null, "project");
-                hBatch.Free();
 
                 inDataset.FlushCache();
                 inDataset.Dispose();
@@ -717,23 +709,23 @@ namespace Raster2KOTiles
             rasterExtent = GetExtent();
             //layer范围转为正方形
             //考虑多个文件时，每个文件占据空白区域
-            maxExtent = GetExtentZ(rasterExtent);
+            maxExtent = GetSquareExtent(rasterExtent);
             //计算需要读取的瓦片信息
             List<TileInfo> tiles = GetAllTiles(maxExtent, envelopeCut);
-            int index1 = 0;
+            int start = 0;
             int nums = tiles.Count / threadnumber;
             if (topRasterDs != null) topRaster = RasterInfo.Create(topRasterDs);
             pWriteDatabase = new WriteDatabase();
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
-                var ss = tiles.GetRange(index1, nums);
-                index1 = index1 + nums;
+                var threadTiles = tiles.GetRange(start, nums);
+                start = start + nums;
                 ReadRaster readRaster = new ReadRaster(files,converWebMercator)
                 {
                     ImgFormat = this.ImgFormat,
                     TiledSize = this.TiledSize,
-                    TileInfos = ss,
+                    TileInfos = threadTiles,
                     TopRasterInfo = topRaster,
                     CompressRate = CompressRate
                 };
@@ -798,10 +790,10 @@ namespace Raster2KOTiles
             rasterExtent = GetExtent();
             //layer范围转为正方形
             //考虑多个文件时，每个文件占据空白区域
-            maxExtent = GetExtentZ(rasterExtent);
+            maxExtent = GetSquareExtent(rasterExtent);
             //计算需要读取的瓦片信息
             List<TileInfo> tiles = GetAllTiles(maxExtent, envelopeCut);
-            int index1 = 0;
+            int start = 0;
             int nums = tiles.Count / threadnumber;
             if (topRasterDs != null) topRaster = RasterInfo.Create(topRasterDs);
             SQLiteConnection insertConnection = null;
@@ -817,13 +809,13 @@ namespace Raster2KOTiles
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
-                var ss = tiles.GetRange(index1, nums);
-                index1 = index1 + nums;
+                var threadTiles = tiles.GetRange(start, nums);
+                start = start + nums;
                 ReadRaster readRaster = new ReadRaster(files)
                  {
                      ImgFormat = this.ImgFormat,
                      TiledSize = this.TiledSize,
-                     TileInfos = ss,
+                     TileInfos = threadTiles,
                      TopRasterInfo = topRaster,
                      CompressRate = CompressRate,
                  };
@@ -880,10 +872,10 @@ namespace Raster2KOTiles
             rasterExtent = GetExtent();
             //layer范围转为正方形
             //考虑多个文件时，每个文件占据空白区域
-            maxExtent = GetExtentZ(rasterExtent);
+            maxExtent = GetSquareExtent(rasterExtent);
             //计算需要读取的瓦片信息
             List<TileInfo> tiles = GetAllTiles(maxExtent);
-            int index1 = 0;
+            int start = 0;
             int nums = tiles.Count / threadnumber;
             if (topRasterDs != null) topRaster = RasterInfo.Create(topRasterDs);
             SQLiteConnection insertConnection = null;
@@ -899,13 +891,13 @@ namespace Raster2KOTiles
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
-                var ss = tiles.GetRange(index1, nums);
-                index1 = index1 + nums;
+                var threadTiles = tiles.GetRange(start, nums);
+                start = start + nums;
                 ReadRaster readRaster = new ReadRaster(files)
                 {
                     ImgFormat = this.ImgFormat,
                     TiledSize = this.TiledSize,
-                    TileInfos = ss,
+                    TileInfos = threadTiles,
                     TopRasterInfo = topRaster,
                     CompressRate = CompressRate,
                 };
@@ -1019,7 +1011,7 @@ namespace Raster2KOTiles
             {
                 // Collecting first and pumping messages lets handles from an earlier run be
                 // released, so the delete can succeed.
-                System.GC.Collect();
+                GC.Collect();
                 Application.DoEvents();
                 try
                 {
@@ -1030,10 +1022,10 @@ namespace Raster2KOTiles
                     throw new Exception("输出文件监测到被占用,请重试！");
                 }
             }
-            string dictFile = Path.GetDirectoryName(MBTilesPath);
-            if (!Directory.Exists(dictFile))
+            string outputDir = Path.GetDirectoryName(MBTilesPath);
+            if (!Directory.Exists(outputDir))
             {
-                Directory.CreateDirectory(dictFile);
+                Directory.CreateDirectory(outputDir);
             }
 
             File.WriteAllBytes(MBTilesPath, Elrozo.Mobile.Raster2KOTiles.Properties.Resources.Template);
@@ -1059,8 +1051,8 @@ namespace Raster2KOTiles
                 double resolution = maxExtent.Width / TiledSize;
                 command.CommandText = string.Format(commandText, "Resolution", EnCode(resolution));
                 command.ExecuteNonQuery();
-                const double curScreenDpi = 3779.527559055118; //当前屏幕dpi
-                double scale = curScreenDpi * resolution;
+                const double screenPixelsPerMetre = 3779.527559055118; //96 dpi 屏幕每米像素数
+                double scale = screenPixelsPerMetre * resolution;
                 command.CommandText = string.Format(commandText, "Scale", EnCode(scale));
                 command.ExecuteNonQuery();
                 command.CommandText = string.Format(commandText, "Level", EnCode(Level));
@@ -1156,7 +1148,7 @@ namespace Raster2KOTiles
                 }
             }
             Envelope e1 = GetExtent(rasters);
-            Envelope e2 = GetExtentZ(e1);
+            Envelope e2 = GetSquareExtent(e1);
             foreach (RasterInfo raster in rasters)
             {
                 raster.Dispose();
@@ -1192,7 +1184,7 @@ namespace Raster2KOTiles
                 bestResolution = bestResolution > raster.TransScale ? raster.TransScale : bestResolution;
             }
             Envelope e1 = GetExtent(rasters);
-            Envelope e2 = GetExtentZ(e1);
+            Envelope e2 = GetSquareExtent(e1);
             foreach (RasterInfo raster in rasters)
             {
                 raster.Dispose();
@@ -1205,20 +1197,20 @@ namespace Raster2KOTiles
             int minLevel = 1;
             level = 0;
             tilesize = 0;
-            double alevel = 0;
+            double lastResolution = 0;
             for (int l = maxLevel; l >= minLevel; l--)
             {
                 for (int s = maxTileSize; s >= minTileSize; s--)
                 {
                     // Pixel size grows steadily along this scan. The first r above bestResolution
-                    // is paired with the previous value alevel, which is at or below it.
+                    // is paired with the previous value lastResolution, which is at or below it.
                     var r = e2.Width / s / Math.Pow(2, l);
-                    if (bestResolution < r && alevel <= bestResolution)
+                    if (bestResolution < r && lastResolution <= bestResolution)
                     {
                         // When the previous candidate is nearer, the code steps back to it. Within
                         // a level that is s + 1; after s = 512 it is level l + 1 at size 256,
                         // since that was scanned just before.
-                        if (r - bestResolution > bestResolution - alevel)
+                        if (r - bestResolution > bestResolution - lastResolution)
                         {
                             level = l;
                             tilesize = s;
@@ -1239,7 +1231,7 @@ namespace Raster2KOTiles
                         }
                         return bestResolution;
                     }
-                    alevel = r;
+                    lastResolution = r;
                 }
             }
             return bestResolution;
@@ -1267,10 +1259,10 @@ namespace Raster2KOTiles
             topRasterDs.SetProjection(Rasters[0].Projection);
             topRasterDs.SetGeoTransform(geoTrans);
 
-            Gdal.GDALProgressFuncDelegate myGDALProgressFuncDelegate = new Gdal.GDALProgressFuncDelegate(GDALProgressFuncDelegate);
+            Gdal.GDALProgressFuncDelegate progress = new Gdal.GDALProgressFuncDelegate(RasterizeProgress);
             try
             {
-                int err = Gdal.RasterizeLayer(topRasterDs, 1, new int[1] { 1 }, layer, IntPtr.Zero, IntPtr.Zero, 1, new double[1] { 255 }, new string[] { "ALL_TOUCHED=TRUE" }, myGDALProgressFuncDelegate, "callback");
+                int err = Gdal.RasterizeLayer(topRasterDs, 1, new int[1] { 1 }, layer, IntPtr.Zero, IntPtr.Zero, 1, new double[1] { 255 }, new string[] { "ALL_TOUCHED=TRUE" }, progress, "callback");
                 // An empty or partial mask would hide tiles, so the run stops with the error.
                 if (err != 0) throw new Exception("遮挡图层栅格化失败");
             }
@@ -1286,14 +1278,14 @@ namespace Raster2KOTiles
         /// </summary>
         private double[] GetGeoTransform(Envelope envelope, int x, int y)
         {
-            double[] l_arr_geotrans = new double[6];
-            l_arr_geotrans[0] = envelope.XMin;
-            l_arr_geotrans[1] = envelope.Width / x;
-            l_arr_geotrans[2] = 0;
-            l_arr_geotrans[3] = envelope.YMax;
-            l_arr_geotrans[4] = 0;
-            l_arr_geotrans[5] = -envelope.Height / y;
-            return l_arr_geotrans;
+            double[] geoTrans = new double[6];
+            geoTrans[0] = envelope.XMin;
+            geoTrans[1] = envelope.Width / x;
+            geoTrans[2] = 0;
+            geoTrans[3] = envelope.YMax;
+            geoTrans[4] = 0;
+            geoTrans[5] = -envelope.Height / y;
+            return geoTrans;
         }
 
         private int[] GetRasterSize(Envelope envelope)
@@ -1308,7 +1300,7 @@ namespace Raster2KOTiles
         /// <summary>
         /// Always returns 1 so rasterizing continues. isComplete is set once GDAL reports 100%.
         /// </summary>
-        private int GDALProgressFuncDelegate(double Complete, IntPtr Message, IntPtr Data)
+        private int RasterizeProgress(double Complete, IntPtr Message, IntPtr Data)
         {
             if (Complete >= 1.0)
             {
@@ -1338,7 +1330,7 @@ namespace Raster2KOTiles
             //平铺区域裁剪
             List<TileInfo> tiles = GetBestResTiles() ?? new List<TileInfo>();
             //计算需要读取的瓦片信息
-            int index1 = 0;
+            int start = 0;
             int nums = tiles.Count / threadnumber;
             SQLiteConnection insertConnection = CreateBestDataBase();
             pWriteDatabase = new WriteDatabase
@@ -1349,13 +1341,13 @@ namespace Raster2KOTiles
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
-                var ss = tiles.GetRange(index1, nums);
-                index1 = index1 + nums;
+                var threadTiles = tiles.GetRange(start, nums);
+                start = start + nums;
                 ReadRaster readRaster = new ReadRaster(files)
                 {
                     ImgFormat = this.ImgFormat,
                     TiledSize = this.TiledSize,
-                    TileInfos = ss,
+                    TileInfos = threadTiles,
                     TopRasterInfo = topRaster,
                     BestResolution = BestResolution
                 };
@@ -1398,7 +1390,7 @@ namespace Raster2KOTiles
             //平铺区域裁剪
             List<TileInfo> tiles = GetBestResTiles() ?? new List<TileInfo>();
             //计算需要读取的瓦片信息
-            int index1 = 0;
+            int start = 0;
             int nums = tiles.Count / threadnumber;
             SQLiteConnection insertConnection = CreateBestDataBase();
             pWriteDatabase = new WriteDatabase
@@ -1409,13 +1401,13 @@ namespace Raster2KOTiles
             for (int i = 0; i < threadnumber; i++)
             {
                 if (i == threadnumber - 1) nums = nums + tiles.Count % threadnumber;
-                var ss = tiles.GetRange(index1, nums);
-                index1 = index1 + nums;
+                var threadTiles = tiles.GetRange(start, nums);
+                start = start + nums;
                 ReadRaster readRaster = new ReadRaster(files)
                 {
                     ImgFormat = this.ImgFormat,
                     TiledSize = this.TiledSize,
-                    TileInfos = ss,
+                    TileInfos = threadTiles,
                     TopRasterInfo = topRaster,
                     BestResolution = BestResolution
                 };
@@ -1458,10 +1450,10 @@ namespace Raster2KOTiles
                 List<TileInfo> tileInfos = new List<TileInfo>();
                 foreach (var item in VectorPaths)
                 {
-                    var ss = UnionVector.GetTileInfosByLayer(item, 100);
-                    if (ss != null && ss.Count > 0)
+                    var layerTiles = UnionVector.GetTileInfosByLayer(item, 100);
+                    if (layerTiles != null && layerTiles.Count > 0)
                     {
-                        tileInfos.AddRange(ss);
+                        tileInfos.AddRange(layerTiles);
                     }
                 }
 
@@ -1484,7 +1476,7 @@ namespace Raster2KOTiles
             if (File.Exists(MBTilesPath))
             {
                 GC.Collect();
-                System.Windows.Forms.Application.DoEvents();
+                Application.DoEvents();
                 try
                 {
                     File.Delete(MBTilesPath);
@@ -1494,10 +1486,10 @@ namespace Raster2KOTiles
                     throw new Exception("输出文件监测到被占用,请重试！");
                 }
             }
-            string dictFile = Path.GetDirectoryName(MBTilesPath);
-            if (!Directory.Exists(dictFile))
+            string outputDir = Path.GetDirectoryName(MBTilesPath);
+            if (!Directory.Exists(outputDir))
             {
-                Directory.CreateDirectory(dictFile);
+                Directory.CreateDirectory(outputDir);
             }
 
             File.WriteAllBytes(MBTilesPath, Elrozo.Mobile.Raster2KOTiles.Properties.Resources.model);
