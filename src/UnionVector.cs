@@ -30,7 +30,7 @@ namespace Raster2KOTiles
             // The buffer distance is in the units of the source coordinate system, and 30 segments
             // per quarter circle round the corners.
             unionGeometry = unionGeometry.Buffer(distance,30);
-            Driver v_driver = OSGeo.OGR.Ogr.GetDriverByName("Memory");
+            Driver v_driver = Ogr.GetDriverByName("Memory");
             DataSource v_ds = v_driver.CreateDataSource("", null);
             resultLayer = v_ds.CreateLayer("", null, wkbGeometryType.wkbPolygon, null);
             Feature feature = new Feature(resultLayer.GetLayerDefn());
@@ -126,7 +126,7 @@ namespace Raster2KOTiles
             if (unionGeometry == null) return null;
             Layer resultLayer = null;
             unionGeometry = unionGeometry.Buffer(distance,30);
-            Driver v_driver = OSGeo.OGR.Ogr.GetDriverByName("Memory");
+            Driver v_driver = Ogr.GetDriverByName("Memory");
             DataSource v_ds = v_driver.CreateDataSource("", null);
             resultLayer = v_ds.CreateLayer("", null, wkbGeometryType.wkbPolygon, null);
             Feature feature = new Feature(resultLayer.GetLayerDefn());
@@ -208,7 +208,7 @@ namespace Raster2KOTiles
         public static Layer CreateVectorLayer(FeatureInfo featureInfo)
         {
             Layer resultLayer = null;
-            Driver v_driver = OSGeo.OGR.Ogr.GetDriverByName("Memory");
+            Driver v_driver = Ogr.GetDriverByName("Memory");
             DataSource v_ds = v_driver.CreateDataSource("", null);
             resultLayer = v_ds.CreateLayer("", null, wkbGeometryType.wkbPolygon, null);
             // The stored feature is copied into a new polygon layer in memory; its attribute
@@ -220,10 +220,10 @@ namespace Raster2KOTiles
 
         public static void RegisterAllGdal()
         {
-            OSGeo.OGR.Ogr.RegisterAll();
-            OSGeo.GDAL.Gdal.AllRegister();
-            OSGeo.GDAL.Gdal.SetConfigOption("GDAL_FILENAME_IS_UTF8", "YES");
-            OSGeo.GDAL.Gdal.SetConfigOption("SHAPE_ENCODING", "UTF-8");
+            Ogr.RegisterAll();
+            Gdal.AllRegister();
+            Gdal.SetConfigOption("GDAL_FILENAME_IS_UTF8", "YES");
+            Gdal.SetConfigOption("SHAPE_ENCODING", "UTF-8");
         }
 
         /// <summary>
@@ -238,27 +238,27 @@ namespace Raster2KOTiles
             {
             List<TileInfo> tiles = new List<TileInfo>();
 
-             datasource = OSGeo.OGR.Ogr.Open(layerInfo.LayerSourcePath, 0);             
+             datasource = Ogr.Open(layerInfo.LayerSourcePath, 0);             
                 if (string.IsNullOrEmpty(layerInfo.LayerName))
                     layer = datasource.GetLayerByIndex(0);
                 else
                     layer = datasource.GetLayerByName(layerInfo.LayerName);
                 Feature feature = null;
-                OSGeo.OGR.Envelope envelope2 =new OSGeo.OGR.Envelope();
+                OSGeo.OGR.Envelope ogrEnvelope =new OSGeo.OGR.Envelope();
                 while ((feature = layer.GetNextFeature()) != null)
                 {
                     Geometry geometry = feature.GetGeometryRef();
                     // A feature without geometry has no extent and gives no tile.
                     if (geometry == null) continue;
                     geometry = geometry.Buffer(distance, 30);
-                    geometry.GetEnvelope(envelope2);
+                    geometry.GetEnvelope(ogrEnvelope);
                     // GetEnvelope fills the object it is given, so a fresh Envelope is made for
                     // each feature after the values are copied.
-                    if (envelope2 == null) continue;
-                    Envelope envelope = new Envelope() { XMin = envelope2.MinX, YMin = envelope2.MinY, XMax = envelope2.MaxX, YMax = envelope2.MaxY };
+                    if (ogrEnvelope == null) continue;
+                    Envelope envelope = new Envelope() { XMin = ogrEnvelope.MinX, YMin = ogrEnvelope.MinY, XMax = ogrEnvelope.MaxX, YMax = ogrEnvelope.MaxY };
                     tiles.Add(new TileInfo(envelope, 0, 0, 0));
-                    envelope2.Dispose();
-                    envelope2 = new OSGeo.OGR.Envelope();
+                    ogrEnvelope.Dispose();
+                    ogrEnvelope = new OSGeo.OGR.Envelope();
                 }
                 return tiles;
             }
