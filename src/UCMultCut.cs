@@ -613,8 +613,8 @@ namespace Raster2KOTiles
                 if (sourcefileList.Count == 0)
                     throw new Exception("请选择文件");
 
-                int bestlevel=0, beistsize=0;
-                MultRaster2MBTiles.GetBestLevelAndSize(sourcefileList, out bestlevel, out beistsize);
+                int bestlevel=0, bestsize=0;
+                MultRaster2MBTiles.GetBestLevelAndSize(sourcefileList, out bestlevel, out bestsize);
 
                 ImageFormat tiletype = ImageFormat.Jpeg;
                 if (paramsEntity.TileType == "png")
@@ -752,12 +752,12 @@ namespace Raster2KOTiles
 
         private void UnionLayersMul(object obj)
         {
-            TaskDescribeEntity taskEnity = obj as TaskDescribeEntity;
+            TaskDescribeEntity taskEntity = obj as TaskDescribeEntity;
             try
             {
-                toplayer = UnionVector.UnionVectorLayers(taskEnity.LayerInfos, distance);
+                toplayer = UnionVector.UnionVectorLayers(taskEntity.LayerInfos, distance);
 
-                UnionCallBackMul(taskEnity);
+                UnionCallBackMul(taskEntity);
             }
             catch (Exception)
             {
@@ -765,24 +765,24 @@ namespace Raster2KOTiles
                 if (DownTime != null) DownTime(DateTime.Now, 0);
             }
         }
-        public void CutRasterMul(TaskDescribeEntity taskEnity)
+        public void CutRasterMul(TaskDescribeEntity taskEntity)
         {
             saveType = EnumSaveType.Level;
-            if (taskEnity.LayerInfos ==null || taskEnity.LayerInfos.Count <= 0)
+            if (taskEntity.LayerInfos ==null || taskEntity.LayerInfos.Count <= 0)
             {
-                UnionCallBackMul(taskEnity);
+                UnionCallBackMul(taskEntity);
             }
             else
             {
                 // Unlike the other entry points, a Distance of 0 is used as given here and not
                 // replaced with 100.
-                distance = taskEnity.Distance;
+                distance = taskEntity.Distance;
                 Thread thread = new Thread(UnionLayersMul);
-                thread.Start(taskEnity);
+                thread.Start(taskEntity);
             }
         }
 
-        private void UnionCallBackMul(TaskDescribeEntity taskEnity)
+        private void UnionCallBackMul(TaskDescribeEntity taskEntity)
         {
             pMergeRaster = new MultRaster2MBTiles();
             pMergeRaster.TopLayer = toplayer;
@@ -794,29 +794,29 @@ namespace Raster2KOTiles
             try
             {
                 //设置源文件
-                if (taskEnity.RasterPaths.Count == 0)
+                if (taskEntity.RasterPaths.Count == 0)
                     throw new Exception("请选择文件");
                 //设置瓦片类型
                 ImageFormat tiletype = ImageFormat.Jpeg;
                 // TileType here holds the format combo index as text ("0" PNG, "1" JPEG), as
                 // written by TaskParams; CreateKotiles instead compares it with "png", so the two
                 // paths expect different values.
-                if (taskEnity.TileType == "0")
+                if (taskEntity.TileType == "0")
                 {
                     tiletype = ImageFormat.Png;
                 }
                 pMergeRaster.ImgFormat = tiletype;
 
                 //设置其他参数
-                pMergeRaster.Level = taskEnity.Level;
-                pMergeRaster.TiledSize = taskEnity.TileSize;
-                pMergeRaster.MBTilesPath = taskEnity.TaskPath;
+                pMergeRaster.Level = taskEntity.Level;
+                pMergeRaster.TiledSize = taskEntity.TileSize;
+                pMergeRaster.MBTilesPath = taskEntity.TaskPath;
                 pMergeRaster.SaveType = saveType;
                 // 设置保存路径
-                if (string.IsNullOrEmpty(taskEnity.TaskPath))
+                if (string.IsNullOrEmpty(taskEntity.TaskPath))
                     throw new Exception("请设置保存位置");
 
-                threadNum = taskEnity.ThreadNum;
+                threadNum = taskEntity.ThreadNum;
                 threadNum = threadNum <= 0 ? 1 : threadNum;
             }
             catch (Exception )
@@ -844,7 +844,7 @@ namespace Raster2KOTiles
             });
             try
             {
-                pMergeRaster.CreateMulFilesKOTiles(taskEnity.RasterPaths, threadNum, null);
+                pMergeRaster.CreateMulFilesKOTiles(taskEntity.RasterPaths, threadNum, null);
             }
             catch (Exception ex)
             {
