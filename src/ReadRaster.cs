@@ -442,7 +442,7 @@ namespace Raster2KOTiles
             int tileW = (int)( tile.Bound.Width / BestResolution);
             int tileH = (int)(tile.Bound.Height / BestResolution);
             byte[] tileBuffer = new byte[tileW * tileH * 4];
-            //先初始化为不透明白色
+            //先初始化为白色，透明度为0（全透明）
             for (int i = 0; i < tileW * tileH; i++)
             {
                 tileBuffer[i * 4] = 255;
